@@ -272,12 +272,13 @@ public class Plugin : BaseUnityPlugin
                         {
                                 if (entry.Name == "version")
                                 {
-                                    // A version entry over 256 bytes ends the whole refresh, so
-                                    // zips listed after it are also skipped.
+                                    // A version entry over 256 bytes rejects only this zip; the
+                                    // zips listed after it are still read.
                                     if (entry.Length > 256)
                                     {
                                     Logger.LogError($"{file} was rejected. Entry length > 256");
-                                    return;
+                                    version_via_Stream = "";
+                                    break;
                                     }
                                     using (var entryStream = entry.Open())
                                     using (var reader = new StreamReader(entryStream, Encoding.UTF8))
@@ -393,7 +394,8 @@ public class Plugin : BaseUnityPlugin
                     ClearFolder(unpackSubPath);
                     SafeZip.Code status = SafeZip.Extract(pack.Path, unpackSubPath);
                     // Any non-success code clears activePath, so nothing from a rejected or
-                    // partial extraction is copied into the active folder.
+                    // partial extraction is copied into the active folder, and empties the unpack,
+                    // so it is not taken as a cache on the next click.
                     activePath = unpackSubPath;
                     if (status == SafeZip.Code.TOO_LARGE)
                     {                       
@@ -408,6 +410,10 @@ public class Plugin : BaseUnityPlugin
                     if (status == SafeZip.Code.SLIP)
                     {
                         activePath = null;
+                    }
+                    if (activePath == null)
+                    {
+                        ClearFolder(unpackSubPath);
                     }
                 }catch (Exception ex)
                 {
