@@ -82,7 +82,7 @@ public class JobTests
     }
 
     [Fact]
-    public void ApplyZipPack_ExtractsAndReusesTheUnpackUntilTheZipVersionIsHigher()
+    public void ApplyZipPack_ExtractsReusesTheUnpackUntilAHigherVersionAndRejectsABadCache()
     {
         using Game game = new Game();
         game.Zip("z", Version("1"), Png("a", 2, 2));
@@ -101,6 +101,11 @@ public class JobTests
         game.Click("REFRESH");
         game.Click("z");
         Assert.Equal(PngBytes(4, 4), File.ReadAllBytes(active));
+
+        File.WriteAllText(Path.Combine(game.Unpacks, "z", "version"), "two");
+        game.Click("z");
+        Assert.Empty(game.ActiveFiles());
+        Assert.Contains("Failed to parse version number for z | This pack was rejected.", game.Log.ToString());
     }
 
     [Fact]
