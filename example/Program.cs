@@ -26,6 +26,7 @@ while ((line = Console.ReadLine()) != null)
 {
     string[] words = line.Trim().Split(' ', 2);
     string rest = words.Length > 1 ? words[1].Trim() : "";
+    int count = 1;
     if (words[0] == "sprite" && rest != "")
     {
         new GameObject(rest).AddComponent<SpriteRenderer>().sprite = new Sprite(rest, new Texture2D(1, 1));
@@ -46,9 +47,8 @@ while ((line = Console.ReadLine()) != null)
         GUI.Click(rest);
         Console.WriteLine($"{rest} is clicked on the next frame");
     }
-    else if (words[0] == "frame" && (rest == "" || int.TryParse(rest, out _)))
+    else if (words[0] == "frame" && (rest == "" || int.TryParse(rest, out count)))
     {
-        int count = rest == "" ? 1 : int.Parse(rest);
         for (int i = 0; i < count; i++)
         {
             Scene.Frame();

@@ -69,13 +69,13 @@ namespace BepInEx
         {
             Type type = assembly.GetTypes().First(t => t.GetCustomAttribute<BepInPlugin>() != null);
             BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-            string pluginFolder = Path.Combine(Path.GetFullPath(gameFolder), "BepInEx", "plugins", metadata.Name);
-            Directory.CreateDirectory(pluginFolder);
+            string bepInEx = Path.Combine(Path.GetFullPath(gameFolder), "BepInEx");
+            string pluginFolder = Directory.CreateDirectory(Path.Combine(bepInEx, "plugins", metadata.Name)).FullName;
             loading = new PluginInfo
             {
                 Location = Path.Combine(pluginFolder, Path.GetFileName(assembly.Location)),
                 Metadata = metadata,
-                ConfigPath = Path.Combine(Path.GetFullPath(gameFolder), "BepInEx", "config", metadata.GUID + ".cfg")
+                ConfigPath = Path.Combine(bepInEx, "config", metadata.GUID + ".cfg")
             };
             return (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(type);
         }
