@@ -418,6 +418,7 @@ public class Plugin : BaseUnityPlugin
                 }catch (Exception ex)
                 {
                     notificationMessage += ex.Message;
+                    activePath = null;
                 }
             }
         }

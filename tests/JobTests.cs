@@ -106,6 +106,12 @@ public class JobTests
         game.Click("z");
         Assert.Empty(game.ActiveFiles());
         Assert.Contains("Failed to parse version number for z | This pack was rejected.", game.Log.ToString());
+
+        Directory.Delete(Path.Combine(game.Unpacks, "z"), true);
+        File.WriteAllText(Path.Combine(game.Packs, "z.zip"), "not a zip");
+        game.Click("z");
+        Assert.Empty(game.ActiveFiles());
+        Assert.Contains("Failed to load a texturepack.", game.Log.ToString());
     }
 
     [Fact]
