@@ -29,7 +29,7 @@ public class Plugin : BaseUnityPlugin
     /// Keyed by texture instance, so each texture is loaded at most once per pack switch, whatever
     /// the number of sprites that use it.
     /// </summary>
-    private Dictionary<Texture2D, ProcessableSprite> FullProcessed = new Dictionary<Texture2D, ProcessableSprite>();
+    private Dictionary<Texture2D, ProcessableSprite> RegisteredSprites = new Dictionary<Texture2D, ProcessableSprite>();
 
     public string PluginDirectory;
 
@@ -82,10 +82,10 @@ public class Plugin : BaseUnityPlugin
 
         // A vanilla.zip beside the plugin is moved into the pack folder so it is listed as the
         // "vanilla" pack used for vanilla basing.
-        string oldReferenceTexture = Path.Combine(PluginDirectory, "vanilla.zip");
-        if(File.Exists(oldReferenceTexture))
+        string vanillaZipBesidePlugin = Path.Combine(PluginDirectory, "vanilla.zip");
+        if(File.Exists(vanillaZipBesidePlugin))
         {
-            File.Move(oldReferenceTexture, Path.Combine(texturePacksPath(), "vanilla.zip"));
+            File.Move(vanillaZipBesidePlugin, Path.Combine(texturePacksPath(), "vanilla.zip"));
         }
 
         RefreshTexturePacks();
@@ -139,9 +139,9 @@ public class Plugin : BaseUnityPlugin
     /// </summary>
     public void RegisterSprite(string name, Texture2D tex, bool ui)
     {
-        if (!FullProcessed.ContainsKey(tex))
+        if (!RegisteredSprites.ContainsKey(tex))
         {
-            FullProcessed.Add(tex, new ProcessableSprite(name, tex, true, ui));
+            RegisteredSprites.Add(tex, new ProcessableSprite(name, tex, true, ui));
         }
     }
 
@@ -151,7 +151,7 @@ public class Plugin : BaseUnityPlugin
     /// </summary>
     private void ApplyChangesToSprites()
     {
-            foreach (ProcessableSprite sprite in FullProcessed.Values)
+            foreach (ProcessableSprite sprite in RegisteredSprites.Values)
             {
                 if(sprite.NeedsToChange)
                 {
@@ -197,10 +197,10 @@ public class Plugin : BaseUnityPlugin
     }
 
     /// <summary>
-    /// Caps the first line at x characters so a huge version file cannot produce a huge string; a
-    /// missing or blank file yields an empty string.
+    /// Caps the first line at maxLength characters so a huge version file cannot produce a huge
+    /// string; a missing or blank file yields an empty string.
     /// </summary>
-    public string GetFirstLineLimited(string filePath, int x)
+    public string GetFirstLineLimited(string filePath, int maxLength)
     {
         if (!File.Exists(filePath))
         {
@@ -216,7 +216,7 @@ public class Plugin : BaseUnityPlugin
                 return string.Empty;
             }
 
-            return firstLine.Length <= x ? firstLine : firstLine.Substring(0, x);
+            return firstLine.Length <= maxLength ? firstLine : firstLine.Substring(0, maxLength);
         }
     }
 
@@ -241,9 +241,9 @@ public class Plugin : BaseUnityPlugin
             string versionPath = Path.Combine(directory, "version");
             if (File.Exists(versionPath))
             {
-                if (int.TryParse(GetFirstLineLimited(versionPath, 250), out int my_version))
+                if (int.TryParse(GetFirstLineLimited(versionPath, 250), out int parsedVersion))
                 {
-                    TexturePacks.Add(new TexturePack(Path.GetFileName(directory), directory, false, my_version));
+                    TexturePacks.Add(new TexturePack(Path.GetFileName(directory), directory, false, parsedVersion));
                 }
                 else
                 {
@@ -263,7 +263,7 @@ public class Plugin : BaseUnityPlugin
 
                 try
                 {
-                    string version_via_Stream = "";
+                    string versionText = "";
                     int version = 0;
 
                     // With several "version" entries, the last one read wins.
@@ -277,20 +277,20 @@ public class Plugin : BaseUnityPlugin
                                     if (entry.Length > 256)
                                     {
                                     Logger.LogError($"{file} was rejected. Entry length > 256");
-                                    version_via_Stream = "";
+                                    versionText = "";
                                     break;
                                     }
                                     using (var entryStream = entry.Open())
                                     using (var reader = new StreamReader(entryStream, Encoding.UTF8))
                                     {
-                                        version_via_Stream = reader.ReadToEnd().Trim(); 
+                                        versionText = reader.ReadToEnd().Trim(); 
                                     }
                                 }
                    
                         }
                     // A zip without a version entry leaves the string empty, which fails to parse
                     // and rejects the pack.
-                    if (int.TryParse(version_via_Stream, out int parsedVersion))
+                    if (int.TryParse(versionText, out int parsedVersion))
                     {
                         version = parsedVersion;
                     }
@@ -322,7 +322,7 @@ public class Plugin : BaseUnityPlugin
             // Clearing the active folder and flagging every texture makes the next frame reload
             // all registered textures from the new pack.
             ClearFolder(activeTexturePath());
-            foreach (ProcessableSprite sprite in FullProcessed.Values)
+            foreach (ProcessableSprite sprite in RegisteredSprites.Values)
             {
                 sprite.NeedsToChange = true;
             }
@@ -332,10 +332,10 @@ public class Plugin : BaseUnityPlugin
         {
             // TexturePack is a struct, so a missing vanilla pack gives a default with a null Name,
             // caught by the whitespace check.
-            TexturePack p = TexturePacks.FirstOrDefault(q => q.Name.Equals("vanilla", StringComparison.OrdinalIgnoreCase));
-            if (!BepInEx.Utility.IsNullOrWhiteSpace(p.Name))
+            TexturePack vanillaPack = TexturePacks.FirstOrDefault(q => q.Name.Equals("vanilla", StringComparison.OrdinalIgnoreCase));
+            if (!BepInEx.Utility.IsNullOrWhiteSpace(vanillaPack.Name))
             {
-                this.ApplyPack(p, true);
+                this.ApplyPack(vanillaPack, true);
             } else
             {
                 notificationMessage = "Couldn't find 'vanilla' texture pack. Hotswapping textures with a vanilla pack may cause overlap.";
@@ -353,9 +353,9 @@ public class Plugin : BaseUnityPlugin
             string versionPath = Path.Combine(unpackSubPath, "version");
             if (File.Exists(versionPath))
             {
-                if (int.TryParse(GetFirstLineLimited(versionPath, 250), out int my_version))
+                if (int.TryParse(GetFirstLineLimited(versionPath, 250), out int parsedVersion))
                 {
-                    cachedVersion = my_version;
+                    cachedVersion = parsedVersion;
                 }
                 else
                 {
@@ -434,11 +434,11 @@ public class Plugin : BaseUnityPlugin
         string[] files = Directory.GetFiles(activePath, "*.*", SearchOption.AllDirectories);
         for (int i = 0; i < files.Length; i++)
         {
-            string translatedFileName = Path.GetFileNameWithoutExtension(files[i]);
+            string fileName = Path.GetFileNameWithoutExtension(files[i]);
             string extension = Path.GetExtension(files[i]);
             // Pack file names go through the same mapping as sprite names, so packs may use either
             // the sprite's name or its mapped name.
-            string officialName = Translator.Translate(translatedFileName, false);
+            string officialName = Translator.Translate(fileName, false);
             File.Copy(files[i], Path.Combine(activeTexturePath(), officialName + extension), true);
         }
 
@@ -486,11 +486,11 @@ public class Plugin : BaseUnityPlugin
         {
             // Box width grows 15 pixels per character, e.g. a 40-character message gives a
             // 600-pixel box, so the close button sits at its right edge.
-            Rect rect2 = new Rect(10f, 10f, (float)(15 * notificationMessage.Length), 100f);
+            Rect notificationRect = new Rect(10f, 10f, (float)(15 * notificationMessage.Length), 100f);
 
-            GUI.Box(rect2, notificationMessage);
+            GUI.Box(notificationRect, notificationMessage);
 
-            if (GUI.Button(new Rect(rect2.x + rect2.width - 25, rect2.y + 5, 20f, 20f), "X"))
+            if (GUI.Button(new Rect(notificationRect.x + notificationRect.width - 25, notificationRect.y + 5, 20f, 20f), "X"))
             {
                 this.notificationMessage = "";
             }
