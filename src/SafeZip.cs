@@ -20,7 +20,7 @@ namespace texturepack_loader
         internal static SafeZip.Code Extract(string zipPath, string toDirectory)
         {
             long size = 0;
-            bool fileExtracitonFailure = false;
+            bool fileExtractionFailure = false;
 
             // Ensure toDirectory is a normalized path
             string fullToDirectory = Path.GetFullPath(toDirectory);
@@ -69,12 +69,12 @@ namespace texturepack_loader
                         }catch (Exception ex)
                         {
                             Plugin.logger.LogError(ex);
-                            fileExtracitonFailure = true;
+                            fileExtractionFailure = true;
                         }
                     }
                 }
             }
-            if (!fileExtracitonFailure)
+            if (!fileExtractionFailure)
             {
                 return SafeZip.Code.SUCCESS;
             }
