@@ -486,7 +486,7 @@ public class Plugin : BaseUnityPlugin
         {
             // Box width grows 15 pixels per character, e.g. a 40-character message gives a
             // 600-pixel box, so the close button sits at its right edge.
-            Rect notificationRect = new Rect(10f, 10f, (float)(15 * notificationMessage.Length), 100f);
+            Rect notificationRect = new Rect(10f, 10f, 15 * notificationMessage.Length, 100f);
 
             GUI.Box(notificationRect, notificationMessage);
 
